@@ -1,0 +1,17 @@
+using System.ComponentModel;
+using CyviNo.Helpers;
+using CyviNo.Extensions;
+using CyviNo.Delegates;
+
+namespace CyviNo.Enumerations
+{
+    /// <summary>
+    /// No values are set, so reordering members changes their numbers.
+    /// </summary>
+    public enum ReleaseChannels
+    {
+        [Description("Development")] Development,
+        [Description("Beta")] Beta,
+        [Description("Stable")] Stable
+    }
+}

@@ -1,0 +1,4 @@
+namespace CyviNo.Log
+{
+    public delegate void ITextLogEventHandler(string message);
+}

@@ -1,0 +1,44 @@
+using System;
+using CyviNo.Helpers;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using CyviNo.Exceptions;
+using CyviNo.Extensions;
+using System.Runtime;
+using System.Management;
+using CyviNo.Enumerations;
+using CyviNo.UI.ViewModels;
+using SevenZip;
+using System.Windows.Threading;
+using CyviNo.Log;
+using CyviNo.Downloader;
+using System.Security.Permissions;
+using CyviNo.SystemDeployServiceClient;
+using CyviNo.Repository;
+using CyviNo.PackageConfiguration;
+using CyviNo.Exceptions.UpdaterExceptions;
+using CyviNo.Delegates;
+using CyviNo.Payload;
+using System.Collections.Concurrent;
+
+namespace CyviNo.Updater
+{
+    /// <summary>
+    /// Each step takes the same resource object, so state set in one step is seen by the next.
+    /// </summary>
+    public interface IUpdaterProvider
+    {
+        /// <summary>
+        /// Members are listed in run order: init, check, download, apply, then clean up.
+        /// </summary>
+        void InitResource(UpdaterResourceBase resource);
+        void CheckForUpdates(UpdaterResourceBase resource);
+        void DownloadUpdateFiles(UpdaterResourceBase resource);
+        void ApplyUpdates(UpdaterResourceBase resource);
+        void CleanUp(UpdaterResourceBase resource);
+        /// <summary>
+        /// Raised to report the progress of the steps above.
+        /// </summary>
+        event EventHandler<UpdaterArgs> UpdateProgress;
+    }
+}
