@@ -44,9 +44,12 @@ namespace CyviNo.Azure
 
         public AzureFileStream(string path, FileMode mode, FileAccess access, long length) : base(path, mode, access)
         {
-            // Sizes the file to the expected length up front, so BytesTotal and the file length
-            // agree before any data moves.
-            SetLength(length);
+            // When writing, sizes the file to the expected length up front, so BytesTotal and the
+            // file length agree before any data moves. A read-only stream cannot be sized.
+            if (CanWrite)
+            {
+                SetLength(length);
+            }
             BytesTotal = length;
             // Timing starts at construction, so elapsed time includes any delay before the first
             // transfer.
@@ -60,9 +63,10 @@ namespace CyviNo.Azure
 
         public override int Read(byte[] array, int offset, int count)
         {
-            BytesTransferred += count;
-            ReportProgress(count, BytesTransferred, BytesTotal, Stopwatch.Elapsed);
-            return base.Read(array, offset, count);
+            int read = base.Read(array, offset, count);
+            BytesTransferred += read;
+            ReportProgress(read, BytesTransferred, BytesTotal, Stopwatch.Elapsed);
+            return read;
         }
 
         public override void Write(byte[] array, int offset, int count)

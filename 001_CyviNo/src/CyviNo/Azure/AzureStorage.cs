@@ -422,7 +422,7 @@ namespace CyviNo.Azure
                 Write(TextLog2.LogLevels.ERROR, "Error uploading blob: The provided blob name is NULL or empty.");
                 return false;
             }
-            if (!File.Exists(fileName))
+            if (!System.IO.File.Exists(fileName))
             {
                 Write(TextLog2.LogLevels.ERROR, "Error uploading blob: The requested file does not exist.");
                 return false;

@@ -20,7 +20,7 @@ namespace CyviNo.Azure
 
         #region Events
 
-        public event AzureStreamProgressEvent ProgressChanged;
+        public event Delegates.AzureStreamProgressReportDelegate ProgressChanged;
 
         #endregion
 

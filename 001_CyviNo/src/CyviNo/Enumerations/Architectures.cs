@@ -1,6 +1,5 @@
 using CyviNo.SystemDeployServiceClient;
 using System.ComponentModel;
-using CyviNo.Extensions;
 
 namespace CyviNo.Enumerations
 {

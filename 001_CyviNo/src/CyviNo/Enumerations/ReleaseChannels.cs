@@ -1,6 +1,4 @@
 using System.ComponentModel;
-using CyviNo.Helpers;
-using CyviNo.Extensions;
 using CyviNo.Delegates;
 
 namespace CyviNo.Enumerations

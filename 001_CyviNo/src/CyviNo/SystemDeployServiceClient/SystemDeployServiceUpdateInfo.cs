@@ -1,0 +1,9 @@
+namespace CyviNo.SystemDeployServiceClient
+{
+    /// <summary>
+    /// Data contract that ISystemDeployService returns; nothing reads its members.
+    /// </summary>
+    public class SystemDeployServiceUpdateInfo
+    {
+    }
+}
