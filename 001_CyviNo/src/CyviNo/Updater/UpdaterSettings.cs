@@ -7,6 +7,12 @@ namespace CyviNo.Updater
 
     public class UpdaterSettings : SettingsCollectionBase<UpdaterSettingsResource>, IUpdaterSettings
     {
+        static UpdaterSettings()
+        {
+            // Registered before the first instance loads its saved values.
+            SettingsProviderFactory.RegisterSettingsProvider(typeof(UpdaterSettings), typeof(UpdaterSettingsProvider));
+        }
+
         public UpdaterSettings()
         {
 

@@ -1,4 +1,3 @@
-using CyviNo.Helpers;
 
 namespace CyviNo.Updater
 {
