@@ -4,6 +4,7 @@ using System.Linq;
 using System.Globalization;
 using System.Windows.Forms;
 using System.IO;
+using CyviNo.Enumerations;
 
 namespace CALVENIX.Sysprep
 {
