@@ -262,12 +262,93 @@ namespace CyviNo.SMS
             return true;
         }
 
-        public bool Package_Exists() => true;
+        /// <summary>
+        /// Whether the site holds a CALVENIX package (the name Package_Create gives it). A site
+        /// that cannot be reached is logged and counts as holding none.
+        /// </summary>
+        public bool Package_Exists()
+        {
+            try {
+                return this.Package_Find().Count > 0;
+            }
+            catch (Exception e) {
+                this.Log?.Write(TextLog2.LogLevels.ERROR, "Error looking for the Package: " + e.Message);
+                return false;
+            }
+        }
 
-        public bool Package_Details() => true;
+        /// <summary>
+        /// Logs each CALVENIX package as Package_Create logs the one it creates.
+        /// </summary>
+        /// <returns>True if a package was found; otherwise false.</returns>
+        public bool Package_Details()
+        {
+            return this.Package_ForEach("Package Details:", "No CALVENIX Package exists.", pkg => { });
+        }
 
-        public bool Package_Delete() => true;
+        /// <summary>
+        /// Deletes each CALVENIX package, as DeletePackage does, and logs it.
+        /// </summary>
+        /// <returns>True if a package was deleted; otherwise false.</returns>
+        public bool Package_Delete()
+        {
+            return this.Package_ForEach("Deleted Package:", "No CALVENIX Package exists. Nothing was deleted.", pkg => pkg.Delete());
+        }
 
         public bool Plugin_Install() => true;
+
+        private const string PACKAGE_NAME = "Universal Imaging Utility";
+
+        private System.Collections.Generic.List<ManagementObject> Package_Find()
+        {
+            var scope = new ManagementScope("\\\\" + Utilities.SMS_SiteName + "\\root\\SMS\\Site_" + Utilities.SMS_SiteCode);
+            scope.Connect();
+
+            var searcher = new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * From SMS_Package"));
+            var packages = new System.Collections.Generic.List<ManagementObject>();
+            foreach (ManagementObject pkg in searcher.Get()) {
+                if (pkg["Name"]?.ToString() == PACKAGE_NAME) {
+                    packages.Add(pkg);
+                }
+            }
+            return packages;
+        }
+
+        /// <summary>
+        /// Runs action on each CALVENIX package and logs it under header; logs missing when there
+        /// is none, and any error.
+        /// </summary>
+        private bool Package_ForEach(string header, string missing, Action<ManagementObject> action)
+        {
+            this.Log?.StoreIndent();
+            try {
+                var packages = this.Package_Find();
+                if (packages.Count == 0) {
+                    this.Log?.Write(TextLog2.LogLevels.WARNING, missing);
+                    this.Log?.Write();
+                    this.Log?.RestoreIndent();
+                    return false;
+                }
+                foreach (ManagementObject pkg in packages) {
+                    action(pkg);
+                    this.Log?.Write(header);
+                    this.Log?.IncreaseIndent();
+                    this.Log?.Write("Name:\t" + pkg["Name"]);
+                    this.Log?.Write("Description:\t" + pkg["Description"]);
+                    this.Log?.Write(TextLog2.LogLevels.DEBUG, "Source Flag:\t" + pkg["PkgSourceFlag"]);
+                    this.Log?.Write("Source Path:\t" + pkg["PkgSourcePath"]);
+                    this.Log?.Write();
+                    this.Log?.DecreaseIndent();
+                }
+            }
+            catch (Exception e) {
+                this.Log?.Write(TextLog2.LogLevels.ERROR, "Error reaching the Package: " + e.Message);
+                this.Log?.Write();
+                this.Log?.RestoreIndent();
+                return false;
+            }
+            this.Log?.RestoreIndent();
+            return true;
+        }
     }
 }

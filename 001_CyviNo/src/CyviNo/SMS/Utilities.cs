@@ -22,6 +22,8 @@ namespace CyviNo.SMS
             get {
                 // Both the 32-bit and 64-bit registry views are checked because the key may be
                 // written to either one depending on installer bitness.
+                // The returned key's other view of the same path is left open: where both views
+                // are one store (Mono), closing it would close the returned key too.
                 RegistryKey x86Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr");
                 RegistryKey x86Key2 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr");
 
@@ -31,7 +33,6 @@ namespace CyviNo.SMS
                 // Test values instead of the main key
                 if (!string.IsNullOrEmpty((string)((RegistryKey)x86Key?.OpenSubKey("Setup"))?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
-                    x86Key2?.Close();
                     x64Key?.Close();
                     x64Key2?.Close();
                     return x86Key;
@@ -40,7 +41,6 @@ namespace CyviNo.SMS
                 // Test values instead of the main key
                 if (!string.IsNullOrEmpty((string)((RegistryKey)x86Key2?.OpenSubKey("Setup"))?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
-                    x86Key?.Close();
                     x64Key?.Close();
                     x64Key2?.Close();
                     return x86Key2;
@@ -51,7 +51,6 @@ namespace CyviNo.SMS
                     // Close the other keys
                     x86Key?.Close();
                     x86Key2?.Close();
-                    x64Key2?.Close();
                     return x64Key;
                 }
 
@@ -60,7 +59,6 @@ namespace CyviNo.SMS
                     // Close the other keys
                     x86Key?.Close();
                     x86Key2?.Close();
-                    x64Key?.Close();
                     return x64Key2;
                 }
 
@@ -158,19 +156,19 @@ namespace CyviNo.SMS
             get {
                 // A key counts only if Setup\Full Version is non-empty. The 32-bit view wins when
                 // both views qualify.
+                // The returned key's other view of the same path is left open: where both views
+                // are one store (Mono), closing it would close the returned key too.
                 RegistryKey x86Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\SMS");
                 RegistryKey x64Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\SMS");
 
 
                 // Test values instead of the main key
                 if (!string.IsNullOrEmpty((string)((RegistryKey)x86Key?.OpenSubKey("Setup"))?.GetValue("Full Version"))) {
-                    x64Key?.Close();
                     return x86Key;
                 }
 
                 // Test values instead of the main key
                 if (!string.IsNullOrEmpty((string)((RegistryKey)x64Key?.OpenSubKey("Setup"))?.GetValue("Full Version"))) {
-                    x86Key?.Close();
                     return x64Key;
                 }
 
@@ -788,18 +786,18 @@ namespace CyviNo.SMS
             get {
                 // The MMC snap-in key is checked in both views; its own Version value decides. The
                 // 32-bit view wins when both qualify.
+                // The returned key's other view of the same path is left open: where both views
+                // are one store (Mono), closing it would close the returned key too.
                 RegistryKey x86Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\MMC\SnapIns\FX:{ffb8695a-66b4-4929-abb6-15cb8bd2ae3d}");
                 RegistryKey x64Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\MMC\SnapIns\FX:{ffb8695a-66b4-4929-abb6-15cb8bd2ae3d}");
 
                 // Test values instead of the main key
                 if (!string.IsNullOrEmpty((string)x86Key?.GetValue("Version"))) {
-                    x64Key?.Close();
                     return x86Key;
                 }
 
                 // Test values instead of the main key
                 if (!string.IsNullOrEmpty((string)x64Key?.GetValue("Version"))) {
-                    x86Key?.Close();
                     return x64Key;
                 }
 
