@@ -28,11 +28,11 @@ namespace CyviNo.Repository {
 
         #region Repository Fields
         [Browsable(false)]
-        public RepositoryManager2 RepositoryManager {
+        public RepositoryManager RepositoryManager {
             get {
-                // Every repository shares the single RepositoryManager2 instance for its
+                // Every repository shares the single RepositoryManager instance for its
                 // Multithreaded flag and its license key.
-                return RepositoryManager2.Instance;
+                return RepositoryManager.Instance;
             }
         }
         [Category("Universal Imaging Utility Repository")]
@@ -297,9 +297,9 @@ namespace CyviNo.Repository {
                 // reaches the log.
                 Log.Write("Password:\t\t" + (!string.IsNullOrEmpty(Password) ? new string('•', Password.Length) : "None"));
                 Log.Write("Files:\t\t\t" + Count_RepositoryFiles.ToString("N0"));
-                Log.Write("Size:\t\t\t" + Utilities.CalculateBytesSuffix(Size_Repository));
+                Log.Write("Size:\t\t\t" + IO.Utilities.CalculateBytesSuffix(Size_Repository));
                 Log.Write("Files (Custom):\t\t" + Count_CustomFiles.ToString("N0"));
-                Log.Write("Size (Custom):\t\t" + Utilities.CalculateBytesSuffix(Size_Custom));
+                Log.Write("Size (Custom):\t\t" + IO.Utilities.CalculateBytesSuffix(Size_Custom));
                 Log.Write();
 
                 Log.WriteSectionHeader("Settings:");
@@ -377,7 +377,7 @@ namespace CyviNo.Repository {
                 }
             }
 
-            if (!Directory.Exists(Path)) {
+            if (!System.IO.Directory.Exists(Path)) {
                 string accessError = ("The provided path does not exist.");
                 AccessError = accessError;
                 Log.Write(TextLog2.LogLevels.ERROR, accessError);
@@ -402,9 +402,7 @@ namespace CyviNo.Repository {
             AccessError = null;
             Log.Write("Path:\t\t" + Path);
             Log.Write("Domain\\User:\t" + DomainUser);
-            // Password.Length throws if Password is null, including on a local path where no
-            // credentials were set.
-            Log.Write("Password:\t" + new string('•', Password.Length));
+            Log.Write("Password:\t" + (!string.IsNullOrEmpty(Password) ? new string('•', Password.Length) : "None"));
             Log.WriteSectionEnd("Connected successfully.");
             return;
         }
@@ -695,8 +693,8 @@ namespace CyviNo.Repository {
                         }
                         if (line.Contains("RELEASECHANNEL")) {
                             // Any RELEASECHANNEL value other than one containing "STABLE" becomes
-                            // PRERELEASE.
-                            Settings.Updates.ReleaseChannel = line.Contains("STABLE") ? ReleaseChannels.STABLE : ReleaseChannels.PRERELEASE;
+                            // Beta.
+                            Settings.Updates.ReleaseChannel = line.Contains("STABLE") ? ReleaseChannels.Stable : ReleaseChannels.Beta;
                         }
                         if (line.Contains("COMPONENTS")) {
                             Settings.Updates.Components = (line.Contains("TRUE")) ? true : false;

@@ -15,10 +15,7 @@ using CyviNo.Interfaces;
 using CyviNo.IO;
 using CyviNo.Log;
 using CyviNo.Network;
-using CyviNo.CALVENIX;
 using Microsoft.WindowsAzure.Storage.Blob;
-using CyviNo.Sql;
-using CyviNo.Xml;
 
 namespace CyviNo.Repository
 {
@@ -137,6 +134,14 @@ namespace CyviNo.Repository
         /// Gets the current progress stopwatch.
         /// </summary>
         public Stopwatch ProgressStopwatch { get; private set; }
+        /// <summary>
+        /// Gets the repository manager that every Repository shares.
+        /// </summary>
+        public static RepositoryManager Instance { get; } = new RepositoryManager();
+        /// <summary>
+        /// Gets the product's registry values: the licence key and the repository path.
+        /// </summary>
+        public BbRegistry BbRegistry { get; } = new BbRegistry();
         #endregion
 
         #region Constructors
@@ -308,7 +313,7 @@ namespace CyviNo.Repository
                 // the share allows writes. The random name avoids clashing with existing files. A
                 // failure here stops the connection, because every later operation writes into the
                 // repository.
-                using (FileStream fs = File.Create(Path.Combine(path, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) { }
+                using (FileStream fs = System.IO.File.Create(Path.Combine(path, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) { }
                 Log.Write("Verified Read/Write permissions.");
             }
             catch (Exception ex)
@@ -1037,7 +1042,7 @@ namespace CyviNo.Repository
             // routed to these driver-file handlers. The log thread is started before the download
             // and stopped only after the events are detached.
             UIUBM.ProgressChanged += new ProgressReportDelegate(UIUBM_DriverFilesDownloadProgressChanged);
-            UIUBM.LogEvent += new TextLog2.TextLogEventHandler(UIUBM_LogEvent);
+            UIUBM.LogEvent += new ITextLogEventHandler(UIUBM_LogEvent);
             UIUBM.StartLogThread();
             ProgressStopwatch.Start();
             // The download runs synchronously on the calling thread even though the method is
@@ -1046,7 +1051,7 @@ namespace CyviNo.Repository
             bool retVal = UIUBM.DownloadBlobs(drivers, Multithreaded);
             ProgressStopwatch.Stop();
             UIUBM.ProgressChanged -= new ProgressReportDelegate(UIUBM_DriverFilesDownloadProgressChanged);
-            UIUBM.LogEvent -= new TextLog2.TextLogEventHandler(UIUBM_LogEvent);
+            UIUBM.LogEvent -= new ITextLogEventHandler(UIUBM_LogEvent);
             UIUBM.StopLogThread();
 
             return retVal;
