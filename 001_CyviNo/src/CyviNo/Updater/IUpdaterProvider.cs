@@ -1,13 +1,9 @@
 using System;
-using CyviNo.Helpers;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using CyviNo.Exceptions;
-using CyviNo.Extensions;
 using System.Runtime;
 using System.Management;
 using CyviNo.Enumerations;
-using CyviNo.UI.ViewModels;
 using SevenZip;
 using System.Windows.Threading;
 using CyviNo.Log;
@@ -15,10 +11,7 @@ using CyviNo.Downloader;
 using System.Security.Permissions;
 using CyviNo.SystemDeployServiceClient;
 using CyviNo.Repository;
-using CyviNo.PackageConfiguration;
-using CyviNo.Exceptions.UpdaterExceptions;
 using CyviNo.Delegates;
-using CyviNo.Payload;
 using System.Collections.Concurrent;
 
 namespace CyviNo.Updater
