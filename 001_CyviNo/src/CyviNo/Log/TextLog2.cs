@@ -1,15 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 
 namespace CyviNo.Log
 {
     /// <summary>
-    /// Indented text log. Every line is kept in LogBuffer and handed to the LogEvent handlers:
-    /// straight away, or by the log thread while one runs. All members may be called from several
-    /// threads at once.
+    /// Indented text log. Every line is kept in LogBuffer and handed to the LogEvent handlers, in
+    /// order and once: straight away, or by the log thread while one runs. All members may be
+    /// called from several threads at once.
     /// </summary>
     public class TextLog2
     {
@@ -27,18 +26,41 @@ namespace CyviNo.Log
 
         #region Events
 
-        public event ITextLogEventHandler LogEvent;
+        /// <summary>
+        /// Removing a handler first hands it the lines still waiting, so a handler removed right
+        /// after the last write still gets every line.
+        /// </summary>
+        public event ITextLogEventHandler LogEvent
+        {
+            add
+            {
+                lock (threadLock)
+                {
+                    logEvent += value;
+                }
+            }
+            remove
+            {
+                PassOnLines();
+                lock (threadLock)
+                {
+                    logEvent -= value;
+                }
+            }
+        }
 
         #endregion
 
         #region Fields
 
         private readonly object threadLock = new object();
+        private readonly object passOnLock = new object();
+        private ITextLogEventHandler logEvent;
         private int indent;
         private int storedIndent;
         private Thread logThread;
         private bool logThreadStopping;
-        private int linesPassedOn;
+        private readonly Queue<string> pending = new Queue<string>();
 
         #endregion
 
@@ -78,21 +100,22 @@ namespace CyviNo.Log
         }
         public void Write(LogLevels level, string message)
         {
-            string line;
+            bool threaded;
             lock (threadLock)
             {
-                line = string.Format("{0}{1}{2}{3}",
+                string line = string.Format("{0}{1}{2}{3}",
                     string.IsNullOrEmpty(LogTitle) ? string.Empty : "[" + LogTitle + "] ",
                     new string('\t', indent),
                     level == LogLevels.INFO ? string.Empty : level.ToString() + ": ",
                     message);
                 LogBuffer.Add(line);
-                if (logThread != null)
-                {
-                    return;
-                }
+                pending.Enqueue(line);
+                threaded = logThread != null;
             }
-            LogEvent?.Invoke(line);
+            if (!threaded)
+            {
+                PassOnLines();
+            }
         }
 
         // Sections
@@ -154,9 +177,8 @@ namespace CyviNo.Log
                 {
                     return;
                 }
-                linesPassedOn = LogBuffer.Count;
                 logThreadStopping = false;
-                logThread = new Thread(PassOnLines) { IsBackground = true, Name = "TextLog2" };
+                logThread = new Thread(RunLogThread) { IsBackground = true, Name = "TextLog2" };
                 logThread.Start();
             }
         }
@@ -178,31 +200,44 @@ namespace CyviNo.Log
 
         #region Private
 
-        private void PassOnLines()
+        private void RunLogThread()
         {
-            while (true)
+            bool stopping = false;
+            while (!stopping)
             {
-                List<string> lines;
-                bool stopping;
+                Thread.Sleep(50);
                 lock (threadLock)
                 {
                     stopping = logThreadStopping;
-                    lines = LogBuffer.Skip(linesPassedOn).ToList();
-                    linesPassedOn += lines.Count;
-                    if (stopping)
-                    {
-                        logThread = null;
-                    }
+                }
+                PassOnLines();
+            }
+            lock (threadLock)
+            {
+                logThread = null;
+            }
+            PassOnLines();
+        }
+
+        /// <summary>
+        /// Hands the lines written since the last pass to the LogEvent handlers.
+        /// </summary>
+        private void PassOnLines()
+        {
+            lock (passOnLock)
+            {
+                List<string> lines;
+                ITextLogEventHandler handlers;
+                lock (threadLock)
+                {
+                    lines = new List<string>(pending);
+                    pending.Clear();
+                    handlers = logEvent;
                 }
                 foreach (string line in lines)
                 {
-                    LogEvent?.Invoke(line);
+                    handlers?.Invoke(line);
                 }
-                if (stopping)
-                {
-                    return;
-                }
-                Thread.Sleep(50);
             }
         }
 
