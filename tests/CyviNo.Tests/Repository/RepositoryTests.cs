@@ -49,6 +49,7 @@ namespace CyviNo.Tests.Repository
             using (TempFolder folder = new TempFolder())
             {
                 CyviNo.Repository.Repository repository = MakeRepository(folder);
+                folder.File("Discovery Tool/Asus.uiudt", new byte[0]);
 
                 repository.Analyze();
 
@@ -72,13 +73,15 @@ namespace CyviNo.Tests.Repository
                 Assert.False(repository.Settings.Updates.Database);
                 Assert.True(repository.Settings.Updates.CRCValidation);
 
-                Assert.Equal(2, repository.DiscoveryTool.Count_Analyses);
+                Assert.Equal(3, repository.DiscoveryTool.Count_Analyses);
                 Assert.Equal(3, repository.DiscoveryTool.Count_Devices);
                 Assert.Equal(2, repository.DiscoveryTool.UniqueDevices.Count);
                 DiscoveryToolAnalysis hp = repository.DiscoveryTool.Analyses.Single(a => a.Manufacturer == "HP");
                 Assert.Equal(("ELITEBOOK 840", "2021"), (hp.Model, hp.Date));
                 Assert.Equal(new[] { "PCI\\VEN_8086&DEV_1234", "USB\\VID_0001" }, hp.HardwareIDs);
-                Assert.Equal(string.Empty, repository.DiscoveryTool.Analyses.Single(a => a.Manufacturer == "DELL").Date);
+                DiscoveryToolAnalysis dell = repository.DiscoveryTool.Analyses.Single(a => a.Manufacturer == "DELL");
+                Assert.Equal(("LATITUDE", string.Empty), (dell.Model, dell.Date));
+                Assert.Single(repository.DiscoveryTool.Analyses, a => a.Manufacturer == "ASUS" && a.Model == string.Empty);
 
                 Assert.Equal(new[] { "bad.udb", "new.udb", "old.udb" }, repository.Databases.Select(d => d.FileInfo.Name).OrderBy(n => n));
                 Database newest = repository.Databases.Single(d => d.FileInfo.Name == "new.udb");
@@ -130,6 +133,32 @@ namespace CyviNo.Tests.Repository
                 Assert.True(fresh.Settings.Platforms.WIN7_X86);
                 Assert.Equal(ReleaseChannels.Stable, fresh.Settings.Updates.ReleaseChannel);
                 Assert.StartsWith(System.Security.Principal.WindowsIdentity.GetCurrent().Name.ToUpper() + " @ ", fresh.Settings.LastEditUser);
+            }
+        }
+
+        [Fact]
+        public void ASecondAnalyzeRereadsWithoutRewriting()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                CyviNo.Repository.Repository repository = MakeRepository(folder);
+                repository.Analyze();
+                string edited = SETTINGS_INI.Replace("CORP\\ADMIN", "OTHER\\ADMIN").Replace("WIN7X86=FALSE", "WIN7X86=TRUE");
+                File.WriteAllText(folder.File("Settings.ini"), edited);
+                foreach (string analysis in Directory.GetFiles(folder.File("Discovery Tool")))
+                {
+                    File.Delete(analysis);
+                }
+
+                repository.Analyze();
+
+                Assert.Equal("OTHER\\ADMIN @ 2026-01-02 03:04", repository.Settings.LastEditUser);
+                Assert.True(repository.Settings.Platforms.WIN7_X86);
+                Thread.Sleep(200);
+                Assert.Equal(edited, File.ReadAllText(folder.File("Settings.ini")));
+                Delegate handlers = (Delegate)typeof(Settings).GetField("PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(repository.Settings);
+                Assert.Single(handlers.GetInvocationList());
+                Assert.Equal((0, 0, 0), (repository.DiscoveryTool.Count_Analyses, repository.DiscoveryTool.Analyses.Count, repository.DiscoveryTool.Count_Devices));
             }
         }
 

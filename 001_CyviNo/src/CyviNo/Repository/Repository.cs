@@ -419,8 +419,8 @@ namespace CyviNo.Repository {
                 DiscoveryToolAnalysis discoveryToolAnalysis = new DiscoveryToolAnalysis();
 
                 // The file name is split on " - ". For example, "HP - EliteBook 840 - 2021.uiudt"
-                // gives manufacturer "HP", model "ELITEBOOK 840" and date "2021". Only the Date
-                // field has ".uiudt" stripped.
+                // gives manufacturer "HP", model "ELITEBOOK 840" and date "2021". ".uiudt" is
+                // stripped from whichever field ends the name.
                 string[] split = file.Name.Split(new string[] { " - " }, StringSplitOptions.None);
                 if (split.Length == 3) {
                     discoveryToolAnalysis = new DiscoveryToolAnalysis() {
@@ -439,8 +439,8 @@ namespace CyviNo.Repository {
                     };
                 }
 
-                discoveryToolAnalysis.Manufacturer = discoveryToolAnalysis.Manufacturer.ToUpper().Trim();
-                discoveryToolAnalysis.Model = discoveryToolAnalysis.Model.ToUpper().Trim();
+                discoveryToolAnalysis.Manufacturer = discoveryToolAnalysis.Manufacturer.Replace(".uiudt", "").ToUpper().Trim();
+                discoveryToolAnalysis.Model = discoveryToolAnalysis.Model.Replace(".uiudt", "").ToUpper().Trim();
                 discoveryToolAnalysis.Date = discoveryToolAnalysis.Date.Replace(".uiudt", "").ToUpper().Trim();
                 using (StreamReader sr = new StreamReader(file.FullName)) {
                     while (!sr.EndOfStream) {
@@ -458,9 +458,9 @@ namespace CyviNo.Repository {
                         }
                     }
                 }
-                DiscoveryTool.Count_Analyses = discoveryToolFiles.Count;
                 DiscoveryTool.Analyses.Add(discoveryToolAnalysis);
             }
+            DiscoveryTool.Count_Analyses = discoveryToolFiles.Count;
         }
         public void Databases_Analyze(bool deep, CancellationToken cancellationToken) {
             // This does nothing while the repository is inaccessible, so the database list keeps
@@ -669,6 +669,7 @@ namespace CyviNo.Repository {
         /// </summary>
         public void Settings_Initialize() {
             PathINI = System.IO.Path.Combine(DirectoryInfo_Root.FullName, "Settings.ini");
+            Settings.PropertyChanged -= Settings_PropertyChanged;
             if (System.IO.File.Exists(PathINI)) {
                 using (StreamReader sr = new StreamReader(PathINI)) {
                     while (!sr.EndOfStream) {
@@ -712,8 +713,8 @@ namespace CyviNo.Repository {
                 }
             }
 
-            // The handler is attached after loading, so the values set while reading the file do
-            // not trigger a rewrite.
+            // The handler is detached while the file is read and attached again after, so reading
+            // never triggers a rewrite and a second Analyze does not attach it twice.
             Settings.PropertyChanged += Settings_PropertyChanged;
             return;
         }
