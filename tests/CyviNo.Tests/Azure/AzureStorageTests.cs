@@ -136,6 +136,11 @@ namespace CyviNo.Tests.Azure
 
                 Assert.True(storage.SetMetadata(storage.Container.GetBlockBlobReference("a.bin"), "Version", "1.2.3.4"));
                 Assert.Equal("1.2.3.4", storage.GetMetadata(storage.Container.GetBlockBlobReference("a.bin"))["Version"]);
+                Assert.True(storage.SetMetadata(storage.Container.GetBlockBlobReference("a.bin"), "Label", "DB-26-01-15"));
+                Assert.True(storage.SetMetadata(storage.Container.GetBlockBlobReference("a.bin"), "Version", "1.2.3.5"));
+                IDictionary<string, string> metadata = storage.GetMetadata(storage.Container.GetBlockBlobReference("a.bin"));
+                Assert.Equal("DB-26-01-15", metadata["Label"]);
+                Assert.Equal("1.2.3.5", metadata["Version"]);
 
                 Assert.False(storage.SetMetadata(storage.Container.GetBlockBlobReference("a.bin"), "Label", ""));
                 Assert.True(Logged(storage, "The provided metadata value is NULL or empty."));

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using CyviNo.Azure;
 using CyviNo.Dat;
@@ -121,6 +122,26 @@ namespace CyviNo.Tests.Repository
         }
 
         [Fact]
+        public void ACancelledAnalysisOrCheckEndsCleanly()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                RepositoryManager manager = Connected(folder);
+                Assert.True(manager.UDBs_Analyze());
+                manager.CancellationToken = new CancellationToken(true);
+
+                Assert.Null(manager.Repository_VerifyIntegrity(true));
+                manager.Log.Write("after the check");
+                Assert.Equal("after the check", manager.Log.LogBuffer.Last());
+                Assert.False(manager.UDBs_Analyze());
+                Assert.False(manager.IsBusy);
+                Assert.Empty(manager.UDBs);
+                manager.Log.Write("after the analysis");
+                Assert.Equal("after the analysis", manager.Log.LogBuffer.Last());
+            }
+        }
+
+        [Fact]
         public void CleanupDeletesWhatNoUdbNames()
         {
             using (TempFolder folder = new TempFolder())
@@ -128,6 +149,7 @@ namespace CyviNo.Tests.Repository
                 RepositoryManager manager = Connected(folder);
                 folder.File("repository/Drivers/old/gone.lzma", new byte[] { 1 });
                 File.WriteAllBytes(folder.File("repository/Drivers/hdc/hdc.inf.lzma"), new byte[0]);
+                TestUdb.Create(folder.File("repository/ARCHIVE.UDB"), 3, 0, "DB-24-01-01");
                 manager.UDBs_Analyze();
 
                 manager.Repository_Cleanup();
@@ -138,6 +160,7 @@ namespace CyviNo.Tests.Repository
                 Assert.True(File.Exists(folder.File("repository/Drivers/net/net.sys.lzma")));
                 Assert.True(File.Exists(folder.File("repository/new.udb")));
                 Assert.True(File.Exists(folder.File("repository/bad.udb")));
+                Assert.True(File.Exists(folder.File("repository/ARCHIVE.UDB")));
             }
         }
 

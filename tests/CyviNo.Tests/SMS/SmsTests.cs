@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Management;
 using CyviNo.Log;
 using CyviNo.SMS;
 using Microsoft.Win32;
@@ -87,8 +88,8 @@ namespace CyviNo.Tests.SMS
 
         [Theory]
         [InlineData(null, SCCM_Families.UNKNOWN)]
-        [InlineData("4.0.5931.1", SCCM_Families.UNKNOWN)]
-        [InlineData("4.0.5931.2", SCCM_Families.v2007)]
+        [InlineData("4.0.5931.0", SCCM_Families.UNKNOWN)]
+        [InlineData("4.0.5931.1", SCCM_Families.v2007)]
         [InlineData("5.0.7711.0", SCCM_Families.v2012)]
         [InlineData("5.0.7958.999", SCCM_Families.v2012)]
         [InlineData("5.0.7958.1000", SCCM_Families.v2012R2)]
@@ -166,6 +167,12 @@ namespace CyviNo.Tests.SMS
 
                 sccm.CreatePackage();
                 Assert.True(sccm.Package_Exists());
+                ManagementObject bare = new ManagementClass("SMS_Package") { Scope = new ManagementScope(@"\\siteserver\root\sms\Site_ABC") }.CreateInstance();
+                bare["Name"] = "No Source";
+                bare.Put();
+                before = sccm.Log.LogBuffer.Count;
+                sccm.LogPackages();
+                Assert.Equal(new[] { "Name:\tUniversal Imaging Utility", "PSP:\tC:", "", "Name:\tNo Source", "PSP:\t", "" }, sccm.Log.LogBuffer.Skip(before));
                 sccm.DeletePackage();
                 Assert.False(sccm.Package_Exists());
             }

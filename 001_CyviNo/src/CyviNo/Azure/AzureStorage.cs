@@ -292,11 +292,11 @@ namespace CyviNo.Azure
                         {
                             bytesToDownload += kvp.Key.Properties.Length;
                         }
+                        // The shared count and total are read under the same lock, so reports from
+                        // parallel workers arrive in order.
+                        int currentPercentage = Math.Percentage(count, blobs.Count);
+                        ReportProgress(currentPercentage, 100, false, string.Format("Retrieving metadata... ({0}, {1}%)", bytesToDownload.CalculateBytesSuffix(), currentPercentage));
                     }
-                    // The percentage uses the shared count, so reports from parallel workers can
-                    // arrive out of order.
-                    int currentPercentage = Math.Percentage(count, blobs.Count);
-                    ReportProgress(currentPercentage, 100, false, string.Format("Retrieving metadata... ({0}, {1}%)", bytesToDownload.CalculateBytesSuffix(), currentPercentage));
                 });
             }
             catch (OperationCanceledException)
@@ -470,8 +470,8 @@ namespace CyviNo.Azure
             try
             {
                 blob.FetchAttributes();
-                // Returns the blob's live Metadata dictionary, so edits made by the caller affect
-                // later SetMetadata calls on this blob.
+                // Returns the blob's live Metadata dictionary. SetMetadata fetches it again before
+                // sending, so edits made here and not sent are dropped.
                 return blob.Metadata;
             }
             catch (System.Exception e)
@@ -501,10 +501,10 @@ namespace CyviNo.Azure
             // Set the metadata
             try
             {
-                // Add throws if the key is already present locally. That case is logged and
-                // returns false without sending anything.
-                blob.Metadata.Add(key, value);
-                // Sends the whole local metadata set, replacing what is stored on the blob.
+                // The stored metadata is fetched first, because SetMetadata sends the whole local
+                // set and replaces what is stored; the key is then added or updated.
+                blob.FetchAttributes();
+                blob.Metadata[key] = value;
                 blob.SetMetadata();
             }
             catch (System.Exception e)

@@ -57,8 +57,9 @@ namespace CyviNo.Dat
         /// <param name="isTrial">Whether the .UDB file is opened in trial mode</param>
         public DriverUdb SetUdb(string filepath, bool isTrial)
         {
-            // The previous UDB is replaced without being disposed, unlike the overload that takes
-            // an opened UDB.
+            // The previous UDB is disposed, as in the overload that takes an opened UDB.
+            if (_udb != null)
+                _udb.Dispose();
             _udb = new Dat.DriverUdb(filepath, StringObfuscator.UnobfuscateIntArray(_DefaultUdbPasswordObfuscated), isTrial);
             return _udb;
         }

@@ -55,6 +55,8 @@ namespace CyviNo.Repository {
         string PathINI {
             get; set;
         }
+        // Taken by each Settings.ini rewrite, so two quick edits never write the file at once.
+        private readonly object settingsFileLock = new object();
         [Category("Universal Imaging Utility Repository")]
         [DisplayName("\t\t\tDomain\\User Name")]
         [Description("The Domain\\User Name being used to access the CALVENIX Repository with read/write access for servicing.")]
@@ -722,7 +724,7 @@ namespace CyviNo.Repository {
         /// <summary>
         /// Any change to a setting stamps the current Windows user and local time, then rewrites
         /// the whole Settings.ini file. The write runs on a pool thread, so this handler returns
-        /// before the file is written. The file layout must stay in step with the keys that
+        /// before the file is written, and the writes take turns. The file layout must stay in step with the keys that
         /// Settings_Initialize looks for.
         /// </summary>
         private void Settings_PropertyChanged(object sender, PropertyChangedEventArgs e) {
@@ -730,6 +732,7 @@ namespace CyviNo.Repository {
             string datetime = DateTime.Now.ToString();
             Settings.LastEditUser = user + " @ " + datetime;
             Task.Run(() => {
+                lock (settingsFileLock)
                 using (StreamWriter sw = new StreamWriter(PathINI, false)) {
                     sw.WriteLine("[Repository Settings]");
                     // The user and the time are separated by a comma. Settings_Initialize splits

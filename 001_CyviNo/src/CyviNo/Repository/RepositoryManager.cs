@@ -698,42 +698,56 @@ namespace CyviNo.Repository
             ReportProgress(count, udbs.Count(), false, "Analyzing Driver Databases...");
 
             // Attempt to open each udb found within Repository package
-            Parallel.ForEach(udbs, new ParallelOptions { MaxDegreeOfParallelism = Multithreaded ? -1 : 1, CancellationToken = this.CancellationToken }, udb =>
+            try
             {
-                if(CancellationToken.IsCancellationRequested)
+                Parallel.ForEach(udbs, new ParallelOptions { MaxDegreeOfParallelism = Multithreaded ? -1 : 1, CancellationToken = this.CancellationToken }, udb =>
                 {
-                    // Cancellation inside the loop closes and clears the list, so a cancelled
-                    // analysis leaves no partial set of UDBs. The indent may be restored more than
-                    // once if several items see the cancellation.
-                    UDBs_Close();
-                    Log?.Write(TextLog2.LogLevels.WARNING, "Cancel requested."); Log?.Write();
-                    Log?.RestoreIndent();
-                    return;
-                }
-                try
-                {
-                    using (DriverUdb u = DriverDatRepository.OpenUdb(udb.FullName, false)) // Open database read-only for performance; no queries needed
+                    if(CancellationToken.IsCancellationRequested)
                     {
-                        // The database is closed straight away, so only its metadata is kept and
-                        // no file lock stays held. Later methods work with these closed objects.
-                        u.Close(); // Release all DB locks on file
-
-                        // If no exception was thrown, assume this is a valid .udb and store a DriverUdb object
-                        lock (threadlock)
-                        {
-                            // List<T> is not thread-safe, so adds are serialised under the lock.
-                            UDBs.Add(u);
-                        }
+                        // Cancellation inside the loop closes and clears the list, so a cancelled
+                        // analysis leaves no partial set of UDBs. The list is replaced under the
+                        // lock that the adds take. The indent may be restored more than once if
+                        // several items see the cancellation.
+                        lock (threadlock) { UDBs_Close(); }
+                        Log?.Write(TextLog2.LogLevels.WARNING, "Cancel requested."); Log?.Write();
+                        Log?.RestoreIndent();
+                        return;
                     }
-                } catch (Exception ex)
-                {
-                    Log?.IncreaseIndent();
-                    Log?.Write(TextLog2.LogLevels.WARNING, udb.Name.ToUpper() + ": This database is not valid. (" + ex.Message + ")");
-                    Log?.DecreaseIndent();
-                }
-                Interlocked.Increment(ref count);
-                ReportProgress(count, udbs.Count(), false, string.Format("Analyzing Driver Databases: {0} / {1}", count, udbs.Count));
-            });
+                    try
+                    {
+                        using (DriverUdb u = DriverDatRepository.OpenUdb(udb.FullName, false)) // Open database read-only for performance; no queries needed
+                        {
+                            // The database is closed straight away, so only its metadata is kept and
+                            // no file lock stays held. Later methods work with these closed objects.
+                            u.Close(); // Release all DB locks on file
+
+                            // If no exception was thrown, assume this is a valid .udb and store a DriverUdb object
+                            lock (threadlock)
+                            {
+                                // List<T> is not thread-safe, so adds are serialised under the lock.
+                                UDBs.Add(u);
+                            }
+                        }
+                    } catch (Exception ex)
+                    {
+                        Log?.IncreaseIndent();
+                        Log?.Write(TextLog2.LogLevels.WARNING, udb.Name.ToUpper() + ": This database is not valid. (" + ex.Message + ")");
+                        Log?.DecreaseIndent();
+                    }
+                    Interlocked.Increment(ref count);
+                    ReportProgress(count, udbs.Count(), false, string.Format("Analyzing Driver Databases: {0} / {1}", count, udbs.Count));
+                });
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled loop throws once the items already started are done. The partial
+                // list is cleared, the busy flag dropped and the indent restored.
+                UDBs_Close();
+                IsBusy = false;
+                Log?.Write(TextLog2.LogLevels.WARNING, "Cancel requested."); Log?.Write();
+                Log?.RestoreIndent();
+                return false;
+            }
             // The list is re-sorted after the parallel pass because the order in which items were
             // added is not fixed.
             UDBs = UDBs.OrderByDescending(udb => udb.Version).ToList(); // Order newest -> oldest
@@ -931,21 +945,28 @@ namespace CyviNo.Repository
             // Get a ConcurrentBag<UdbRow> of all rows in all UDBs
             int count = 0;
             ConcurrentDictionary<string, UdbRow> dict = new ConcurrentDictionary<string, UdbRow>();
-            Parallel.ForEach(UDBs, new ParallelOptions { MaxDegreeOfParallelism = Multithreaded ? -1 : 1, CancellationToken = this.CancellationToken }, udb =>
+            try
             {
-                Parallel.ForEach(udb.GetFileRows(), new ParallelOptions { MaxDegreeOfParallelism = Multithreaded ? -1 : 1, CancellationToken = this.CancellationToken }, row =>
+                Parallel.ForEach(UDBs, new ParallelOptions { MaxDegreeOfParallelism = Multithreaded ? -1 : 1, CancellationToken = this.CancellationToken }, udb =>
                 {
-                    // The key is the relative repository path, so a file listed in several UDBs is
-                    // checked only once. TryAdd keeps whichever row arrives first, and with
-                    // multithreading that order is not fixed, so the row used for the size and CRC
-                    // comparison may come from any of those UDBs.
-                    dict.TryAdd(row.PathFromRepositoryRoot, row);
+                    Parallel.ForEach(udb.GetFileRows(), new ParallelOptions { MaxDegreeOfParallelism = Multithreaded ? -1 : 1, CancellationToken = this.CancellationToken }, row =>
+                    {
+                        // The key is the relative repository path, so a file listed in several UDBs is
+                        // checked only once. TryAdd keeps whichever row arrives first, and with
+                        // multithreading that order is not fixed, so the row used for the size and CRC
+                        // comparison may come from any of those UDBs.
+                        dict.TryAdd(row.PathFromRepositoryRoot, row);
+                    });
+                    // The connection is closed once its rows have been read. UDB file locks are held
+                    // only while rows are enumerated.
+                    udb.Close();
+                    ReportProgress(Interlocked.Increment(ref count), UDBs.Count(), false, "Verifying Repository Integrity: Analyzing driver databases...");
                 });
-                // The connection is closed once its rows have been read. UDB file locks are held
-                // only while rows are enumerated.
-                udb.Close();
-                ReportProgress(Interlocked.Increment(ref count), UDBs.Count(), false, "Verifying Repository Integrity: Analyzing driver databases...");
-            });
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled pass throws; the check below then returns null.
+            }
             // A cancelled run returns null rather than an empty bag, so callers can tell a
             // cancelled check apart from a repository that is fully valid.
             // Repository_DownloadDriverFiles treats both null and an empty bag as "nothing to
@@ -1104,8 +1125,8 @@ namespace CyviNo.Repository
             List<FileInfo> driverFiles = Repository_DirectoryInfo.GetFiles("*.*", SearchOption.AllDirectories).ToList();
             // UDB files sit in the same folder tree but are never listed as file rows, so they are
             // excluded here to stop the deletion pass from removing the databases themselves. The
-            // comparison is case-sensitive, so a file ending ".UDB" stays in the list.
-            driverFiles.RemoveAll(fi => fi.Extension.Equals(".udb"));
+            // comparison ignores case, so a file ending ".UDB" is excluded too.
+            driverFiles.RemoveAll(fi => fi.Extension.Equals(".udb", StringComparison.OrdinalIgnoreCase));
             Log.Write("Actual Driver Files:\t" + driverFiles.Count().ToString()); Log.Write();
             Log.IncreaseIndent();
             // Compare each file in the Repository to valid file string paths

@@ -129,10 +129,10 @@ namespace CyviNo.SMS
             var searcher = new ManagementObjectSearcher(scope, query);
 
             foreach (ManagementObject pkg in searcher.Get()) {
-                // A package with a null Name or PkgSourcePath throws a NullReferenceException here
-                // and ends the listing.
+                // A package without a source path is listed with an empty one. A null Name throws
+                // a NullReferenceException here and ends the listing.
                 this.Log?.Write("Name:\t" + pkg["Name"].ToString());
-                this.Log?.Write("PSP:\t" + pkg["PkgSourcePath"].ToString());
+                this.Log?.Write("PSP:\t" + pkg["PkgSourcePath"]);
                 this.Log?.Write();
             }
         }

@@ -87,10 +87,9 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    // Each mention of ConfigMgr_REGKEY runs the getter again and opens new keys.
                     // Registry errors are swallowed and produce null.
-                    using (ConfigMgr_REGKEY) {
-                        registryValue = (string)ConfigMgr_REGKEY?.OpenSubKey("Setup")?.GetValue("UI Installation Directory");
+                    using (RegistryKey regKey = ConfigMgr_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Setup")?.GetValue("UI Installation Directory");
                     }
                 }
                 catch (Exception) {
@@ -106,8 +105,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (ConfigMgr_REGKEY) {
-                        registryValue = (string)ConfigMgr_REGKEY?.OpenSubKey("AdminUI")?.OpenSubKey("Connection")?.GetValue("Server");
+                    using (RegistryKey regKey = ConfigMgr_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("AdminUI")?.OpenSubKey("Connection")?.GetValue("Server");
                     }
                 }
                 catch (Exception) {
@@ -199,10 +198,9 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    // As elsewhere, SMS_REGKEY is opened again on each mention. Any exception,
-                    // including a non-string value failing the cast, yields null.
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Domain");
+                    // Any exception, including a non-string value failing the cast, yields null.
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Domain");
                     }
                 }
                 catch (Exception) {
@@ -218,8 +216,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Installation Directory");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Installation Directory");
                     }
                 }
                 catch (Exception) {
@@ -235,8 +233,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Parent Server");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Parent Server");
                     }
                 }
                 catch (Exception) {
@@ -252,8 +250,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Parent Site Code");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Parent Site Code");
                     }
                 }
                 catch (Exception) {
@@ -269,8 +267,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Server");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Server");
                     }
                 }
                 catch (Exception) {
@@ -286,8 +284,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Site Code");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Site Code");
                     }
                 }
                 catch (Exception) {
@@ -303,8 +301,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Site ID");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Site ID");
                     }
                 }
                 catch (Exception) {
@@ -320,8 +318,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Site Name");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Site Name");
                     }
                 }
                 catch (Exception) {
@@ -337,11 +335,11 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
+                    using (RegistryKey regKey = SMS_REGKEY) {
                         // Site Number is read with ToString rather than a cast so non-string
                         // registry values are accepted. A missing value throws, is caught, and
                         // gives null.
-                        registryValue = SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Site Number").ToString();
+                        registryValue = regKey?.OpenSubKey("Identification")?.GetValue("Site Number").ToString();
                     }
                 }
                 catch (Exception) {
@@ -357,8 +355,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Site Server");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Site Server");
                     }
                 }
                 catch (Exception) {
@@ -374,8 +372,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Site Server Domain");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Identification")?.GetValue("Site Server Domain");
                     }
                 }
                 catch (Exception) {
@@ -391,10 +389,10 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
+                    using (RegistryKey regKey = SMS_REGKEY) {
                         // Uses ToString for the same reason as Site Number. The result is meant to
                         // be passed to SMS_GetSiteTypeLabel.
-                        registryValue = SMS_REGKEY?.OpenSubKey("Identification")?.GetValue("Site Type").ToString();
+                        registryValue = regKey?.OpenSubKey("Identification")?.GetValue("Site Type").ToString();
                     }
                 }
                 catch (Exception) {
@@ -410,8 +408,8 @@ namespace CyviNo.SMS
                 string registryValue = null;
 
                 try {
-                    using (SMS_REGKEY) {
-                        registryValue = (string)SMS_REGKEY?.OpenSubKey("Setup")?.GetValue("Full Version");
+                    using (RegistryKey regKey = SMS_REGKEY) {
+                        registryValue = (string)regKey?.OpenSubKey("Setup")?.GetValue("Full Version");
                     }
                 }
                 catch (Exception) {
@@ -455,9 +453,9 @@ namespace CyviNo.SMS
         /// <returns>SCCM_Families.</returns>
         public static SCCM_Families SMS_GetSMSFamily(Version version)
         {
-            // Only versions strictly above 4.0.5931.0001 are classified. Each bound is exclusive
+            // Versions from 4.0.5931.0001 (2007 RTM) on are classified. Each bound is exclusive
             // at its upper end: 5.0.7711.0 is already v2012, and 5.0.7958.1000 is already v2012R2.
-            if (version == null || version <= new Version("4.0.5931.0001")) {
+            if (version == null || version < new Version("4.0.5931.0001")) {
                 return SCCM_Families.UNKNOWN;
             }
             else {
