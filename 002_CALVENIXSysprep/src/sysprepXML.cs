@@ -1222,7 +1222,8 @@ namespace CALVENIX.Sysprep
 
         /// <summary>
         /// Replaces the current document with the file at the path. Parse errors from
-        /// XmlDocument.Load are not caught here and reach the caller. A file whose root is not
+        /// XmlDocument.Load are not caught here and reach the caller, and the current document
+        /// stays as it was. A file whose root is not
         /// unattend in the unattend namespace is thrown away, so the object is left in the freshly
         /// reset state and the result is false.
         /// </summary>
@@ -1231,8 +1232,9 @@ namespace CALVENIX.Sysprep
             if (path == null || path == String.Empty)
                 return false;
 
-            xml = new XmlDocument();
-            xml.Load(path);
+            XmlDocument document = new XmlDocument();
+            document.Load(path);
+            xml = document;
 
             // The namespace of the xml file
             nsmgr = new XmlNamespaceManager(xml.NameTable);

@@ -155,7 +155,7 @@ namespace CALVENIXSysprep.Tests
         }
 
         [Fact]
-        public void LoadOfAnotherRootOrAnEmptyPathFails()
+        public void LoadOfAnotherRootAnEmptyPathOrABrokenFileFails()
         {
             string path = Path.Combine(folder, "other.xml");
             File.WriteAllText(path, "<configuration><ComputerName>X</ComputerName></configuration>");
@@ -167,6 +167,11 @@ namespace CALVENIXSysprep.Tests
             Assert.Equal(UNATTEND, Saved(sysprep).DocumentElement.NamespaceURI);
             Assert.False(sysprep.Load(string.Empty));
             Assert.False(sysprep.Save(null));
+
+            File.WriteAllText(path, "<unattend xmlns=\"" + UNATTEND + "\"><settings>");
+            sysprep.ComputerName = "PC-04";
+            Assert.Throws<XmlException>(() => sysprep.Load(path));
+            Assert.Equal("PC-04", sysprep.ComputerName);
         }
 
         [Fact]
