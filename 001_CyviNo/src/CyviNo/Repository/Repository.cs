@@ -724,8 +724,8 @@ namespace CyviNo.Repository {
         /// <summary>
         /// Any change to a setting stamps the current Windows user and local time, then rewrites
         /// the whole Settings.ini file. The write runs on a pool thread, so this handler returns
-        /// before the file is written, and the writes take turns. The file layout must stay in step with the keys that
-        /// Settings_Initialize looks for.
+        /// before the file is written, and the writes take turns. The file layout must stay in
+        /// step with the keys that Settings_Initialize looks for.
         /// </summary>
         private void Settings_PropertyChanged(object sender, PropertyChangedEventArgs e) {
             string user = WindowsIdentity.GetCurrent().Name.ToUpper();
