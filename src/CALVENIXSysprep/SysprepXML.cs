@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.Linq;
 using System.Globalization;
-using System.Windows.Forms;
 using System.IO;
 using CyviNo.Enumerations;
 

@@ -1,4 +1,3 @@
-using CyviNo.SystemDeployServiceClient;
 using System.ComponentModel;
 
 namespace CyviNo.Enumerations

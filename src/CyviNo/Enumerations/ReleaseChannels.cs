@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using CyviNo.Delegates;
 
 namespace CyviNo.Enumerations
 {

@@ -1,5 +1,3 @@
-using System.Data.SqlClient;
-
 namespace CyviNo.SMS
 {
     public enum SCCM_Families

@@ -1,18 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Runtime;
-using System.Management;
-using CyviNo.Enumerations;
-using SevenZip;
-using System.Windows.Threading;
-using CyviNo.Log;
-using CyviNo.Downloader;
-using System.Security.Permissions;
-using CyviNo.SystemDeployServiceClient;
-using CyviNo.Repository;
-using CyviNo.Delegates;
-using System.Collections.Concurrent;
 
 namespace CyviNo.Updater
 {

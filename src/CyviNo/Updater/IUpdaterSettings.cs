@@ -1,5 +1,3 @@
-using CyviNo.Updater;
-
 namespace CyviNo.Updater
 {
     /// <summary>
