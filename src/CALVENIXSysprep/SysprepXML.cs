@@ -46,7 +46,7 @@ namespace CALVENIX.Sysprep
                     // empty namespace and the "ns:" queries would never find them again, which
                     // would lead to duplicates on each access.
                     node = xml.CreateElement("settings", xml.DocumentElement.NamespaceURI);
-                    AppendAttribute(ref node, "pass", "specialize");
+                    AppendAttribute(node, "pass", "specialize");
 
                     UnattendNode.AppendChild(node);
                 }
@@ -68,15 +68,15 @@ namespace CALVENIX.Sysprep
                 {
                     node = xml.CreateElement("component", xml.DocumentElement.NamespaceURI);
 
-                    AppendAttribute(ref node, "name", "Microsoft-Windows-Shell-Setup");
+                    AppendAttribute(node, "name", "Microsoft-Windows-Shell-Setup");
                     // Every component carries the same identity attributes. The architecture is
                     // taken from the existing components, so a new one matches them, and in an
                     // empty document it gets amd64.
-                    AppendAttribute(ref node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
-                    AppendAttribute(ref node, "processorArchitecture", Architecture == Architectures.AMD64 ? "amd64" : "x86");
-                    AppendAttribute(ref node, "publicKeyToken", "31bf3856ad364e35");
-                    AppendAttribute(ref node, "language", "neutral");
-                    AppendAttribute(ref node, "versionScope", "nonSxS");
+                    AppendAttribute(node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
+                    AppendAttribute(node, "processorArchitecture", Architecture == Architectures.AMD64 ? "amd64" : "x86");
+                    AppendAttribute(node, "publicKeyToken", "31bf3856ad364e35");
+                    AppendAttribute(node, "language", "neutral");
+                    AppendAttribute(node, "versionScope", "nonSxS");
 
                     SettingsSpecializeNode.AppendChild(node);
                 }
@@ -98,12 +98,12 @@ namespace CALVENIX.Sysprep
                 {
                     node = xml.CreateElement("component", xml.DocumentElement.NamespaceURI);
 
-                    AppendAttribute(ref node, "name", "Microsoft-Windows-Deployment");
-                    AppendAttribute(ref node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
-                    AppendAttribute(ref node, "processorArchitecture", Architecture == Architectures.AMD64 ? "amd64" : "x86");
-                    AppendAttribute(ref node, "publicKeyToken", "31bf3856ad364e35");
-                    AppendAttribute(ref node, "language", "neutral");
-                    AppendAttribute(ref node, "versionScope", "nonSxS");
+                    AppendAttribute(node, "name", "Microsoft-Windows-Deployment");
+                    AppendAttribute(node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
+                    AppendAttribute(node, "processorArchitecture", Architecture == Architectures.AMD64 ? "amd64" : "x86");
+                    AppendAttribute(node, "publicKeyToken", "31bf3856ad364e35");
+                    AppendAttribute(node, "language", "neutral");
+                    AppendAttribute(node, "versionScope", "nonSxS");
 
                     SettingsSpecializeNode.AppendChild(node);
                 }
@@ -125,12 +125,12 @@ namespace CALVENIX.Sysprep
                 {
                     node = xml.CreateElement("component", xml.DocumentElement.NamespaceURI);
 
-                    AppendAttribute(ref node, "name", "Microsoft-Windows-UnattendedJoin");
-                    AppendAttribute(ref node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
-                    AppendAttribute(ref node, "processorArchitecture", Architecture == Architectures.AMD64 ? "amd64" : "x86");
-                    AppendAttribute(ref node, "publicKeyToken", "31bf3856ad364e35");
-                    AppendAttribute(ref node, "language", "neutral");
-                    AppendAttribute(ref node, "versionScope", "nonSxS");
+                    AppendAttribute(node, "name", "Microsoft-Windows-UnattendedJoin");
+                    AppendAttribute(node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
+                    AppendAttribute(node, "processorArchitecture", Architecture == Architectures.AMD64 ? "amd64" : "x86");
+                    AppendAttribute(node, "publicKeyToken", "31bf3856ad364e35");
+                    AppendAttribute(node, "language", "neutral");
+                    AppendAttribute(node, "versionScope", "nonSxS");
 
                     SettingsSpecializeNode.AppendChild(node);
                 }
@@ -152,7 +152,7 @@ namespace CALVENIX.Sysprep
                 {
                     node = xml.CreateElement("settings", xml.DocumentElement.NamespaceURI);
 
-                    AppendAttribute(ref node, "pass", "oobeSystem");
+                    AppendAttribute(node, "pass", "oobeSystem");
 
                     UnattendNode.AppendChild(node);
                 }
@@ -174,12 +174,12 @@ namespace CALVENIX.Sysprep
                 {
                     node = xml.CreateElement("component", xml.DocumentElement.NamespaceURI);
 
-                    AppendAttribute(ref node, "name", "Microsoft-Windows-Shell-Setup");
-                    AppendAttribute(ref node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
-                    AppendAttribute(ref node, "processorArchitecture", this.Architecture == Architectures.AMD64 ? "amd64" : "x86");
-                    AppendAttribute(ref node, "publicKeyToken", "31bf3856ad364e35");
-                    AppendAttribute(ref node, "language", "neutral");
-                    AppendAttribute(ref node, "versionScope", "nonSxS");
+                    AppendAttribute(node, "name", "Microsoft-Windows-Shell-Setup");
+                    AppendAttribute(node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
+                    AppendAttribute(node, "processorArchitecture", this.Architecture == Architectures.AMD64 ? "amd64" : "x86");
+                    AppendAttribute(node, "publicKeyToken", "31bf3856ad364e35");
+                    AppendAttribute(node, "language", "neutral");
+                    AppendAttribute(node, "versionScope", "nonSxS");
 
                     SettingsOobeSystemNode.AppendChild(node);
                 }
@@ -200,12 +200,12 @@ namespace CALVENIX.Sysprep
                 if (node == null)
                 {
                     node = xml.CreateElement("component", xml.DocumentElement.NamespaceURI);
-                    AppendAttribute(ref node, "name", "Microsoft-Windows-International-Core");
-                    AppendAttribute(ref node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
-                    AppendAttribute(ref node, "processorArchitecture", Architecture == Architectures.AMD64 ? "amd64" : "x86");
-                    AppendAttribute(ref node, "publicKeyToken", "31bf3856ad364e35");
-                    AppendAttribute(ref node, "language", "neutral");
-                    AppendAttribute(ref node, "versionScope", "nonSxS");
+                    AppendAttribute(node, "name", "Microsoft-Windows-International-Core");
+                    AppendAttribute(node, "xmlns:wcm", "http://schemas.microsoft.com/WMIConfig/2002/State");
+                    AppendAttribute(node, "processorArchitecture", Architecture == Architectures.AMD64 ? "amd64" : "x86");
+                    AppendAttribute(node, "publicKeyToken", "31bf3856ad364e35");
+                    AppendAttribute(node, "language", "neutral");
+                    AppendAttribute(node, "versionScope", "nonSxS");
                     
                     SettingsOobeSystemNode.AppendChild(node);
                 }
@@ -282,9 +282,8 @@ namespace CALVENIX.Sysprep
             {
                 XmlNode node = SettingsOobeSystemComponentMicrosoftWindowsShellSetupNode.SelectSingleNode("ns:UserAccounts/ns:AdministratorPassword/ns:Value", nsmgr);
 
-                // A missing Value element reads as an empty password. Both checks test the same
-                // thing, so InnerText is never null-checked here.
-                if (node == null || node == null)
+                // A missing Value element reads as an empty password.
+                if (node == null)
                     return String.Empty;
 
                 return node.InnerText;
@@ -1065,10 +1064,10 @@ namespace CALVENIX.Sysprep
         }
 
         /// <summary>
-        /// The node is passed by ref, but it is never reassigned here. An attribute name with a
-        /// prefix, such as "xmlns:wcm", is created as a namespace declaration.
+        /// An attribute name with a prefix, such as "xmlns:wcm", is created as a namespace
+        /// declaration.
         /// </summary>
-        private void AppendAttribute(ref XmlNode node, String attributeName, String attributeValue)
+        private void AppendAttribute(XmlNode node, String attributeName, String attributeValue)
         {
             XmlAttribute attr = xml.CreateAttribute(attributeName);
             attr.Value = attributeValue;

@@ -333,22 +333,22 @@ namespace CyviNo.Repository {
         public void CheckAccessibility() {
             Log.WriteSectionHeader("Connecting to Repository:");
             if (string.IsNullOrEmpty(Path)) {
-                string accessError = ("The provided Repository path is NULL or empty.");
+                string accessError = "The provided Repository path is NULL or empty.";
                 AccessError = accessError;
                 Log.Write(TextLog2.LogLevels.ERROR, accessError);
                 Log.RestoreIndent();
                 return;
             }
-            Log.Write(string.Format("Path: " + Path));
+            Log.Write("Path: " + Path);
             Log.Write();
 
             // check for read/write permssion
             if (Path.StartsWith(@"\")) {
                 try {
-                    NetworkConnection nc = new NetworkConnection(Path, DomainUser, Password);
+                    new NetworkConnection(Path, DomainUser, Password);
                     Log.Write("Network connection to Repository established with network credentials successfully.");
                 } catch (Win32Exception win32Exception) {
-                    string accessError = ("Error connecting to Repository: " + win32Exception.Message + " (" + win32Exception.NativeErrorCode.ToString() + ")");
+                    string accessError = "Error connecting to Repository: " + win32Exception.Message + " (" + win32Exception.NativeErrorCode.ToString() + ")";
                     AccessError = win32Exception.Message + " (" + win32Exception.NativeErrorCode.ToString() + ")";
                     Log.Write(TextLog2.LogLevels.ERROR, accessError);
                     Log.Write();
@@ -360,7 +360,7 @@ namespace CyviNo.Repository {
                 try {
                     selectedDrive = new DriveInfo(Path);
                 } catch (Exception ex) {
-                    string accessError = ("Error connecting to Repository: " + ex.Message);
+                    string accessError = "Error connecting to Repository: " + ex.Message;
                     AccessError = ex.Message;
                     Log.Write(TextLog2.LogLevels.ERROR, accessError);
                     Log.Write();
@@ -370,7 +370,7 @@ namespace CyviNo.Repository {
                 // Only fixed, network and removable drives are accepted. CD-ROM, RAM disk, unknown
                 // and no-root drive types are refused.
                 if (selectedDrive.DriveType != DriveType.Fixed && selectedDrive.DriveType != DriveType.Network && selectedDrive.DriveType != DriveType.Removable) {
-                    string accessError = ("The selected drive type is not supported: " + selectedDrive.DriveType.ToString());
+                    string accessError = "The selected drive type is not supported: " + selectedDrive.DriveType.ToString();
                     this.AccessError = accessError;
                     Log?.Write(TextLog2.LogLevels.WARNING, accessError);
                     Log?.Write();
@@ -380,7 +380,7 @@ namespace CyviNo.Repository {
             }
 
             if (!System.IO.Directory.Exists(Path)) {
-                string accessError = ("The provided path does not exist.");
+                string accessError = "The provided path does not exist.";
                 AccessError = accessError;
                 Log.Write(TextLog2.LogLevels.ERROR, accessError);
                 Log.RestoreIndent();
@@ -393,7 +393,7 @@ namespace CyviNo.Repository {
                 fileStream.Close();
                 Log.Write("Verified Read/Write permissions.");
             } catch (Exception exception) {
-                string accessError = ("Error verifying write permission to Repository: " + Path + ". Please ensure write permissions are granted.");
+                string accessError = "Error verifying write permission to Repository: " + Path + ". Please ensure write permissions are granted.";
                 AccessError = accessError;
                 Log.Write(TextLog2.LogLevels.ERROR, string.Format("Error verifying Read/Write permission to the Repository: {0}", exception.Message));
                 Log.Write();
@@ -683,16 +683,16 @@ namespace CyviNo.Repository {
                             Settings.LastEditUser = editSplit[0] + " @ " + editSplit[1];
                         }
                         if (line.Contains("WIN810AMD64")) {
-                            Settings.Platforms.WIN810_AMD64 = (line.Contains("TRUE")) ? true : false;
+                            Settings.Platforms.WIN810_AMD64 = line.Contains("TRUE");
                         }
                         if (line.Contains("WIN810X86")) {
-                            Settings.Platforms.WIN810_X86 = (line.Contains("TRUE")) ? true : false;
+                            Settings.Platforms.WIN810_X86 = line.Contains("TRUE");
                         }
                         if (line.Contains("WIN7AMD64")) {
-                            Settings.Platforms.WIN7_AMD64 = (line.Contains("TRUE")) ? true : false;
+                            Settings.Platforms.WIN7_AMD64 = line.Contains("TRUE");
                         }
                         if (line.Contains("WIN7X86")) {
-                            Settings.Platforms.WIN7_X86 = (line.Contains("TRUE")) ? true : false;
+                            Settings.Platforms.WIN7_X86 = line.Contains("TRUE");
                         }
                         if (line.Contains("RELEASECHANNEL")) {
                             // Any RELEASECHANNEL value other than one containing "STABLE" becomes
@@ -700,16 +700,16 @@ namespace CyviNo.Repository {
                             Settings.Updates.ReleaseChannel = line.Contains("STABLE") ? ReleaseChannels.Stable : ReleaseChannels.Beta;
                         }
                         if (line.Contains("COMPONENTS")) {
-                            Settings.Updates.Components = (line.Contains("TRUE")) ? true : false;
+                            Settings.Updates.Components = line.Contains("TRUE");
                         }
                         if (line.Contains("DATABASE")) {
-                            Settings.Updates.Database = (line.Contains("TRUE")) ? true : false;
+                            Settings.Updates.Database = line.Contains("TRUE");
                         }
                         if (line.Contains("DISCOVERYTOOL")) {
-                            Settings.Updates.DiscoveryTool = (line.Contains("TRUE")) ? true : false;
+                            Settings.Updates.DiscoveryTool = line.Contains("TRUE");
                         }
                         if (line.Contains("CRCVALIDATION")) {
-                            Settings.Updates.CRCValidation = (line.Contains("TRUE")) ? true : false;
+                            Settings.Updates.CRCValidation = line.Contains("TRUE");
                         }
                     }
                 }

@@ -995,7 +995,7 @@ namespace CyviNo.Repository
                         Interlocked.Increment(ref mismatchSize);
                         Log.Write("Mismatch (Size):\t" + kvp.Value.PathFromRepositoryRoot);
                     }
-                    else if (crc && (long)CRC32.GetFileCrc(fi.FullName) != kvp.Value.CompressedCrc)
+                    else if (crc && CRC32.GetFileCrc(fi.FullName) != kvp.Value.CompressedCrc)
                     {
                         rows.Add(kvp.Value);
                         Interlocked.Increment(ref mismatchCRC);
@@ -1005,7 +1005,7 @@ namespace CyviNo.Repository
                     // Progress is throttled to one report per 250 ms, with the final item always
                     // reported so the bar reaches 100%. The stopwatch is shared across threads, so
                     // a few extra reports may slip through.
-                    if (sw.ElapsedMilliseconds >= 250 || count == dict.Count) { ReportProgress(count, dict.Count, false, string.Format("Verifying Driver File Integrity: {0} / {1} ({2}%)", count, dict.Count, Math.Percentage(count, dict.Count))); sw.Restart(); }
+                    if (sw.ElapsedMilliseconds >= PROGRESS_TIME || count == dict.Count) { ReportProgress(count, dict.Count, false, string.Format("Verifying Driver File Integrity: {0} / {1} ({2}%)", count, dict.Count, Math.Percentage(count, dict.Count))); sw.Restart(); }
                 });
             }
             catch (OperationCanceledException)

@@ -31,7 +31,7 @@ namespace CyviNo.SMS
                 RegistryKey x64Key2 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr10");
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)((RegistryKey)x86Key?.OpenSubKey("Setup"))?.GetValue("UI Installation Directory"))) {
+                if (!string.IsNullOrEmpty((string)x86Key?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
                     x64Key?.Close();
                     x64Key2?.Close();
@@ -39,7 +39,7 @@ namespace CyviNo.SMS
                 }
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)((RegistryKey)x86Key2?.OpenSubKey("Setup"))?.GetValue("UI Installation Directory"))) {
+                if (!string.IsNullOrEmpty((string)x86Key2?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
                     x64Key?.Close();
                     x64Key2?.Close();
@@ -47,7 +47,7 @@ namespace CyviNo.SMS
                 }
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)((RegistryKey)x64Key?.OpenSubKey("Setup"))?.GetValue("UI Installation Directory"))) {
+                if (!string.IsNullOrEmpty((string)x64Key?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
                     x86Key?.Close();
                     x86Key2?.Close();
@@ -55,7 +55,7 @@ namespace CyviNo.SMS
                 }
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)((RegistryKey)x64Key2?.OpenSubKey("Setup"))?.GetValue("UI Installation Directory"))) {
+                if (!string.IsNullOrEmpty((string)x64Key2?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
                     x86Key?.Close();
                     x86Key2?.Close();
@@ -130,13 +130,11 @@ namespace CyviNo.SMS
                 // The .exe is checked first and read by FileVersion. The .dll fallback reads
                 // ProductVersion. new Version throws if that string is not dotted numeric.
                 if (File.Exists(adminExe)) {
-                    var pVer = new Version(FileVersionInfo.GetVersionInfo(adminExe).FileVersion);
-                    return pVer.ToString();
+                    return new Version(FileVersionInfo.GetVersionInfo(adminExe).FileVersion).ToString();
                 }
                 else {
                     if (File.Exists(adminFile)) {
-                        var pVer = new Version(FileVersionInfo.GetVersionInfo(adminFile).ProductVersion);
-                        return pVer.ToString();
+                        return new Version(FileVersionInfo.GetVersionInfo(adminFile).ProductVersion).ToString();
                     }
                 }
 
@@ -162,12 +160,12 @@ namespace CyviNo.SMS
 
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)((RegistryKey)x86Key?.OpenSubKey("Setup"))?.GetValue("Full Version"))) {
+                if (!string.IsNullOrEmpty((string)x86Key?.OpenSubKey("Setup")?.GetValue("Full Version"))) {
                     return x86Key;
                 }
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)((RegistryKey)x64Key?.OpenSubKey("Setup"))?.GetValue("Full Version"))) {
+                if (!string.IsNullOrEmpty((string)x64Key?.OpenSubKey("Setup")?.GetValue("Full Version"))) {
                     return x64Key;
                 }
 
@@ -476,8 +474,7 @@ namespace CyviNo.SMS
         public static string SMS_GetVersionLabel(string version)
         {
             // Unparseable input becomes 0.0, which matches no case and gives "Unknown".
-            bool parseCheck = Version.TryParse(version, out Version osVer);
-            if (!parseCheck) {
+            if (!Version.TryParse(version, out Version osVer)) {
                 // A two-part version has Build and Revision of -1, so it also falls through to
                 // "Unknown".
                 osVer = new Version();
@@ -854,8 +851,7 @@ namespace CyviNo.SMS
 
         public static string MDT_GetVersionLabel(string version)
         {
-            bool parseCheck = Version.TryParse(version, out Version osVer);
-            if (!parseCheck) {
+            if (!Version.TryParse(version, out Version osVer)) {
                 osVer = new Version();
             }
 

@@ -117,7 +117,6 @@ namespace CyviNo.Updater
 
                 EventHandler progressAction = (s, e) =>
                 {
-                    var senderDownloader = (Downloader.Downloader)s;
                     var progressPercent = (double)(alreadyDownloadedBytes + downloader.BytesRead) / totalFilesLength;
                     this.OnUpdateProgress(UpdaterSteps.DownloadingDriverUpdates, progressPercent * 100,
                         string.Format("Downloading new {1} files ... {0:P}", progressPercent, downloadType == UpdateFileType.DriverUpdate ? "driver" : "software"));
