@@ -241,8 +241,8 @@ namespace CALVENIX.Sysprep
                 // Setting the architecture rewrites every component already in the document.
                 // Components created later take their value from the getter, so they stay
                 // consistent with these.
-                foreach (XmlNode node2 in this.xml.SelectNodes("//*[@processorArchitecture]"))
-                    foreach (XmlAttribute attr in node2.Attributes)
+                foreach (XmlNode node in this.xml.SelectNodes("//*[@processorArchitecture]"))
+                    foreach (XmlAttribute attr in node.Attributes)
                         if (attr.Name.Equals("processorArchitecture"))
                             attr.InnerText = value == Architectures.AMD64 ? "amd64" : "x86";
 
@@ -310,37 +310,37 @@ namespace CALVENIX.Sysprep
                     SettingsOobeSystemComponentMicrosoftWindowsShellSetupNode.AppendChild(root);
                 }
 
-                XmlNode node1 = root.SelectSingleNode("ns:AdministratorPassword", nsmgr);
+                XmlNode passwordNode = root.SelectSingleNode("ns:AdministratorPassword", nsmgr);
 
-                if (node1 == null)
+                if (passwordNode == null)
                 {
-                    node1 = xml.CreateElement("AdministratorPassword", xml.DocumentElement.NamespaceURI);
+                    passwordNode = xml.CreateElement("AdministratorPassword", xml.DocumentElement.NamespaceURI);
 
-                    root.AppendChild(node1);
+                    root.AppendChild(passwordNode);
                 }
 
-                XmlNode node2 = node1.SelectSingleNode("ns:Value", nsmgr);
+                XmlNode valueNode = passwordNode.SelectSingleNode("ns:Value", nsmgr);
 
-                if (node2 == null)
+                if (valueNode == null)
                 {
-                    node2 = xml.CreateElement("Value", xml.DocumentElement.NamespaceURI);
+                    valueNode = xml.CreateElement("Value", xml.DocumentElement.NamespaceURI);
 
-                    node1.AppendChild(node2);
+                    passwordNode.AppendChild(valueNode);
                 }
 
                 // PlainText is looked for under AdministratorPassword, next to Value rather than
                 // inside it. It is always written as "true" because the value is stored unencoded.
-                XmlNode node3 = node1.SelectSingleNode("ns:PlainText", nsmgr);
+                XmlNode plainTextNode = passwordNode.SelectSingleNode("ns:PlainText", nsmgr);
 
-                if (node3 == null)
+                if (plainTextNode == null)
                 {
-                    node3 = xml.CreateElement("PlainText", xml.DocumentElement.NamespaceURI);
+                    plainTextNode = xml.CreateElement("PlainText", xml.DocumentElement.NamespaceURI);
 
-                    node1.AppendChild(node3);
+                    passwordNode.AppendChild(plainTextNode);
                 }
 
-                node2.InnerText = value;
-                node3.InnerText = "true";
+                valueNode.InnerText = value;
+                plainTextNode.InnerText = "true";
 
                 NotifyPropertyChanged(null);
             }
@@ -584,22 +584,22 @@ namespace CALVENIX.Sysprep
                     SettingsOobeSystemComponentMicrosoftWindowsShellSetupNode.AppendChild(parent);
                 }
 
-                XmlNode node1 = parent.SelectSingleNode("ns:Password", nsmgr);
+                XmlNode passwordNode = parent.SelectSingleNode("ns:Password", nsmgr);
 
-                if (node1 == null)
+                if (passwordNode == null)
                 {
-                    node1 = xml.CreateElement("Password", xml.DocumentElement.NamespaceURI);
+                    passwordNode = xml.CreateElement("Password", xml.DocumentElement.NamespaceURI);
 
-                    parent.AppendChild(node1);
+                    parent.AppendChild(passwordNode);
                 }
 
-                XmlNode node = node1.SelectSingleNode("ns:Value", nsmgr);
+                XmlNode node = passwordNode.SelectSingleNode("ns:Value", nsmgr);
 
                 if (node == null)
                 {
                     node = xml.CreateElement("Value", xml.DocumentElement.NamespaceURI);
 
-                    node1.AppendChild(node);
+                    passwordNode.AppendChild(node);
                 }
 
                 node.InnerText = value;
@@ -647,15 +647,15 @@ namespace CALVENIX.Sysprep
                 {
                     node.InnerText = String.Empty;
 
-                    XmlNode node2 = parent.SelectSingleNode("ns:JoinDomain", nsmgr);
+                    XmlNode joinDomainNode = parent.SelectSingleNode("ns:JoinDomain", nsmgr);
 
-                    if (node2 != null)
-                        parent.RemoveChild(node2);
+                    if (joinDomainNode != null)
+                        parent.RemoveChild(joinDomainNode);
 
-                    XmlNode node3 = parent.SelectSingleNode("ns:Credentials", nsmgr);
+                    XmlNode credentialsNode = parent.SelectSingleNode("ns:Credentials", nsmgr);
 
-                    if (node3 != null)
-                        parent.RemoveChild(node3);
+                    if (credentialsNode != null)
+                        parent.RemoveChild(credentialsNode);
                 }
                 else
                     SettingsSpecializeNode.RemoveChild(SettingsSpecializeComponentMicrosoftUnattendedJoinNode);
@@ -736,10 +736,10 @@ namespace CALVENIX.Sysprep
                 {
                     node.InnerText = String.Empty;
 
-                    XmlNode node2 = parent.SelectSingleNode("ns:JoinWorkgroup", nsmgr);
+                    XmlNode joinWorkgroupNode = parent.SelectSingleNode("ns:JoinWorkgroup", nsmgr);
 
-                    if (node2 != null)
-                        parent.RemoveChild(node2);
+                    if (joinWorkgroupNode != null)
+                        parent.RemoveChild(joinWorkgroupNode);
                 }
                 else
                     SettingsSpecializeNode.RemoveChild(SettingsSpecializeComponentMicrosoftUnattendedJoinNode);
@@ -779,27 +779,27 @@ namespace CALVENIX.Sysprep
                     parent.AppendChild(node);
                 }
 
-                XmlNode node2 = parent.SelectSingleNode("ns:Credentials", nsmgr);
+                XmlNode credentialsNode = parent.SelectSingleNode("ns:Credentials", nsmgr);
 
-                if (node2 == null)
+                if (credentialsNode == null)
                 {
-                    node2 = xml.CreateElement("Credentials", xml.DocumentElement.NamespaceURI);
+                    credentialsNode = xml.CreateElement("Credentials", xml.DocumentElement.NamespaceURI);
 
-                    parent.AppendChild(node2);
+                    parent.AppendChild(credentialsNode);
                 }
 
-                XmlNode node3 = node2.SelectSingleNode("ns:Domain", nsmgr);
+                XmlNode domainNode = credentialsNode.SelectSingleNode("ns:Domain", nsmgr);
 
-                if (node3 == null)
+                if (domainNode == null)
                 {
-                    node3 = xml.CreateElement("Domain", xml.DocumentElement.NamespaceURI);
+                    domainNode = xml.CreateElement("Domain", xml.DocumentElement.NamespaceURI);
 
-                    node2.AppendChild(node3);
+                    credentialsNode.AppendChild(domainNode);
                 }
                 // The same domain name goes both into JoinDomain and into the credentials domain,
                 // for example "corp" into both.
                 node.InnerText = value;
-                node3.InnerText = value;
+                domainNode.InnerText = value;
 
                 NotifyPropertyChanged(null);
             }
@@ -826,21 +826,21 @@ namespace CALVENIX.Sysprep
 
                     SettingsSpecializeComponentMicrosoftUnattendedJoinNode.AppendChild(parent);
                 }
-                XmlNode parent2 = parent.SelectSingleNode("ns:Credentials", nsmgr);
+                XmlNode credentialsNode = parent.SelectSingleNode("ns:Credentials", nsmgr);
 
-                if (parent2 == null)
+                if (credentialsNode == null)
                 {
-                    parent2 = xml.CreateElement("Credentials", xml.DocumentElement.NamespaceURI);
+                    credentialsNode = xml.CreateElement("Credentials", xml.DocumentElement.NamespaceURI);
 
-                    parent.AppendChild(parent2);
+                    parent.AppendChild(credentialsNode);
                 }
-                XmlNode node = parent2.SelectSingleNode("ns:Username", nsmgr);
+                XmlNode node = credentialsNode.SelectSingleNode("ns:Username", nsmgr);
 
                 if (node == null)
                 {
                     node = xml.CreateElement("Username", xml.DocumentElement.NamespaceURI);
 
-                    parent2.AppendChild(node);
+                    credentialsNode.AppendChild(node);
                 }
 
                 node.InnerText = value;
@@ -870,21 +870,21 @@ namespace CALVENIX.Sysprep
 
                     SettingsSpecializeComponentMicrosoftUnattendedJoinNode.AppendChild(parent);
                 }
-                XmlNode parent2 = parent.SelectSingleNode("ns:Credentials", nsmgr);
+                XmlNode credentialsNode = parent.SelectSingleNode("ns:Credentials", nsmgr);
 
-                if (parent2 == null)
+                if (credentialsNode == null)
                 {
-                    parent2 = xml.CreateElement("Credentials", xml.DocumentElement.NamespaceURI);
+                    credentialsNode = xml.CreateElement("Credentials", xml.DocumentElement.NamespaceURI);
 
-                    parent.AppendChild(parent2);
+                    parent.AppendChild(credentialsNode);
                 }
-                XmlNode node = parent2.SelectSingleNode("ns:Password", nsmgr);
+                XmlNode node = credentialsNode.SelectSingleNode("ns:Password", nsmgr);
 
                 if (node == null)
                 {
                     node = xml.CreateElement("Password", xml.DocumentElement.NamespaceURI);
 
-                    parent2.AppendChild(node);
+                    credentialsNode.AppendChild(node);
                 }
 
                 node.InnerText = value;
@@ -1100,15 +1100,15 @@ namespace CALVENIX.Sysprep
                 parent.AppendChild(node);
             }
 
-            XmlNode node2 = parent.SelectSingleNode("ns:SkipUserOOBE", nsmgr);
+            XmlNode skipUserOOBENode = parent.SelectSingleNode("ns:SkipUserOOBE", nsmgr);
 
-            if (node2 == null)
+            if (skipUserOOBENode == null)
             {
-                node2 = xml.CreateElement("SkipUserOOBE", xml.DocumentElement.NamespaceURI);
+                skipUserOOBENode = xml.CreateElement("SkipUserOOBE", xml.DocumentElement.NamespaceURI);
 
-                node2.InnerText = "true";
+                skipUserOOBENode.InnerText = "true";
 
-                parent.AppendChild(node2);
+                parent.AppendChild(skipUserOOBENode);
             }
         }
 
@@ -1130,35 +1130,35 @@ namespace CALVENIX.Sysprep
             }
             node.InnerText = locale.Name;
 
-            XmlNode node2 = SettingsOobeComponentMicrosoftWindowsInternationalCore.SelectSingleNode("ns:SystemLocale", nsmgr);
+            XmlNode systemLocaleNode = SettingsOobeComponentMicrosoftWindowsInternationalCore.SelectSingleNode("ns:SystemLocale", nsmgr);
 
-            if (node2 == null)
+            if (systemLocaleNode == null)
             {
-                node2 = xml.CreateElement("SystemLocale", xml.DocumentElement.NamespaceURI);
+                systemLocaleNode = xml.CreateElement("SystemLocale", xml.DocumentElement.NamespaceURI);
 
-                SettingsOobeComponentMicrosoftWindowsInternationalCore.AppendChild(node2);
+                SettingsOobeComponentMicrosoftWindowsInternationalCore.AppendChild(systemLocaleNode);
             }
-            node2.InnerText = locale.Name;
+            systemLocaleNode.InnerText = locale.Name;
 
-            XmlNode node3 = SettingsOobeComponentMicrosoftWindowsInternationalCore.SelectSingleNode("ns:UILanguage", nsmgr);
+            XmlNode uiLanguageNode = SettingsOobeComponentMicrosoftWindowsInternationalCore.SelectSingleNode("ns:UILanguage", nsmgr);
 
-            if (node3 == null)
+            if (uiLanguageNode == null)
             {
-                node3 = xml.CreateElement("UILanguage", xml.DocumentElement.NamespaceURI);
+                uiLanguageNode = xml.CreateElement("UILanguage", xml.DocumentElement.NamespaceURI);
 
-                SettingsOobeComponentMicrosoftWindowsInternationalCore.AppendChild(node3);
+                SettingsOobeComponentMicrosoftWindowsInternationalCore.AppendChild(uiLanguageNode);
             }
-            node3.InnerText = locale.Name;
+            uiLanguageNode.InnerText = locale.Name;
 
-            XmlNode node4 = SettingsOobeComponentMicrosoftWindowsInternationalCore.SelectSingleNode("ns:UserLocale", nsmgr);
+            XmlNode userLocaleNode = SettingsOobeComponentMicrosoftWindowsInternationalCore.SelectSingleNode("ns:UserLocale", nsmgr);
 
-            if (node4 == null)
+            if (userLocaleNode == null)
             {
-                node4 = xml.CreateElement("UserLocale", xml.DocumentElement.NamespaceURI);
+                userLocaleNode = xml.CreateElement("UserLocale", xml.DocumentElement.NamespaceURI);
 
-                SettingsOobeComponentMicrosoftWindowsInternationalCore.AppendChild(node4);
+                SettingsOobeComponentMicrosoftWindowsInternationalCore.AppendChild(userLocaleNode);
             }
-            node4.InnerText = locale.Name;
+            userLocaleNode.InnerText = locale.Name;
         }
         
         

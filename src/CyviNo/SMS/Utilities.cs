@@ -24,48 +24,48 @@ namespace CyviNo.SMS
                 // written to either one depending on installer bitness.
                 // The returned key's other view of the same path is left open: where both views
                 // are one store (Mono), closing it would close the returned key too.
-                RegistryKey x86Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr");
-                RegistryKey x86Key2 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr");
+                RegistryKey configMgrX86Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr");
+                RegistryKey configMgrX64Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr");
 
-                RegistryKey x64Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr10");
-                RegistryKey x64Key2 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr10");
+                RegistryKey configMgr10X86Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr10");
+                RegistryKey configMgr10X64Key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SOFTWARE\Microsoft\ConfigMgr10");
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)x86Key?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
+                if (!string.IsNullOrEmpty((string)configMgrX86Key?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
-                    x64Key?.Close();
-                    x64Key2?.Close();
-                    return x86Key;
+                    configMgr10X86Key?.Close();
+                    configMgr10X64Key?.Close();
+                    return configMgrX86Key;
                 }
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)x86Key2?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
+                if (!string.IsNullOrEmpty((string)configMgrX64Key?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
-                    x64Key?.Close();
-                    x64Key2?.Close();
-                    return x86Key2;
+                    configMgr10X86Key?.Close();
+                    configMgr10X64Key?.Close();
+                    return configMgrX64Key;
                 }
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)x64Key?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
+                if (!string.IsNullOrEmpty((string)configMgr10X86Key?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
-                    x86Key?.Close();
-                    x86Key2?.Close();
-                    return x64Key;
+                    configMgrX86Key?.Close();
+                    configMgrX64Key?.Close();
+                    return configMgr10X86Key;
                 }
 
                 // Test values instead of the main key
-                if (!string.IsNullOrEmpty((string)x64Key2?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
+                if (!string.IsNullOrEmpty((string)configMgr10X64Key?.OpenSubKey("Setup")?.GetValue("UI Installation Directory"))) {
                     // Close the other keys
-                    x86Key?.Close();
-                    x86Key2?.Close();
-                    return x64Key2;
+                    configMgrX86Key?.Close();
+                    configMgrX64Key?.Close();
+                    return configMgr10X64Key;
                 }
 
-                x86Key?.Close();
-                x86Key2?.Close();
-                x64Key?.Close();
-                x64Key2?.Close();
+                configMgrX86Key?.Close();
+                configMgrX64Key?.Close();
+                configMgr10X86Key?.Close();
+                configMgr10X64Key?.Close();
 
                 return null;
             }
