@@ -474,35 +474,35 @@ namespace CyviNo.SMS
         public static string SMS_GetVersionLabel(string version)
         {
             // Unparseable input becomes 0.0, which matches no case and gives "Unknown".
-            if (!Version.TryParse(version, out Version osVer)) {
+            if (!Version.TryParse(version, out Version smsVersion)) {
                 // A two-part version has Build and Revision of -1, so it also falls through to
                 // "Unknown".
-                osVer = new Version();
+                smsVersion = new Version();
             }
 
             var verLabel = "Unknown";
 
             // Labels require an exact match on every component. A build missing from the table is
             // "Unknown", not the nearest release.
-            switch (osVer.Major) {
+            switch (smsVersion.Major) {
                 case 4:
-                switch (osVer.Build) {
+                switch (smsVersion.Build) {
                     case 5931:
-                    if (osVer.Revision == 1) {
+                    if (smsVersion.Revision == 1) {
                         verLabel = "2007 RTM";
                     }
 
                     break;
 
                     case 6221:
-                    if (osVer.Revision == 1000) {
+                    if (smsVersion.Revision == 1000) {
                         verLabel = "2007 SP1";
                     }
 
                     break;
 
                     case 6487:
-                    switch (osVer.Revision) {
+                    switch (smsVersion.Revision) {
                         case 2000:
                         verLabel = "2007 SP2";
                         break;
@@ -526,18 +526,18 @@ namespace CyviNo.SMS
                 break;
 
                 case 5:
-                switch (osVer.Minor) {
+                switch (smsVersion.Minor) {
                     case 0:
-                    switch (osVer.Build) {
+                    switch (smsVersion.Build) {
                         case 7711:
-                        if (osVer.Revision == 0) {
+                        if (smsVersion.Revision == 0) {
                             verLabel = "2012 RTM";
                         }
 
                         break;
 
                         case 7804:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1000:
                             verLabel = "2012 SP1";
                             break;
@@ -567,7 +567,7 @@ namespace CyviNo.SMS
 
                         // http://www.enhansoft.com/products/configmgr/build-numbers-listing/5-00-7958-1203
                         case 7958:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1000:
                             verLabel = "2012 R2";
                             break;
@@ -597,7 +597,7 @@ namespace CyviNo.SMS
 
                         // http://www.enhansoft.com/products/configmgr/build-numbers-listing/5-00-8239-1403
                         case 8239:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1000:
                             verLabel = "2012 R2 SP1";
                             break;
@@ -618,14 +618,14 @@ namespace CyviNo.SMS
                         break;
 
                         case 8325:
-                        if (osVer.Revision == 1000) {
+                        if (smsVersion.Revision == 1000) {
                             verLabel = "1511";
                         }
 
                         break;
 
                         case 8355:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1000:
                             verLabel = "1602";
                             break;
@@ -638,7 +638,7 @@ namespace CyviNo.SMS
                         break;
 
                         case 8412:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1000:
                             verLabel = "1606";
                             break;
@@ -655,7 +655,7 @@ namespace CyviNo.SMS
                         break;
 
                         case 8458:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1000:
                             case 1001:
                             case 1002:
@@ -679,7 +679,7 @@ namespace CyviNo.SMS
                         break;
 
                         case 8498:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1000:
                             case 1001:
                             case 1002:
@@ -699,7 +699,7 @@ namespace CyviNo.SMS
                         break;
 
                         case 8540:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1000:
                             verLabel = "1706";
                             break;
@@ -720,7 +720,7 @@ namespace CyviNo.SMS
                         break;
 
                         case 8577:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1000:
                             verLabel = "1710";
                             break;
@@ -737,7 +737,7 @@ namespace CyviNo.SMS
                         break;
 
                         case 8634:
-                        switch (osVer.Revision) {
+                        switch (smsVersion.Revision) {
                             case 1007:
                             verLabel = "1802";
                             break;
@@ -750,14 +750,14 @@ namespace CyviNo.SMS
                         break;
 
                         case 8692:
-                        if (osVer.Revision == 1003) {
+                        if (smsVersion.Revision == 1003) {
                             verLabel = "1806";
                         }
 
                         break;
 
                         case 8740:
-                        if (osVer.Revision == 1003) {
+                        if (smsVersion.Revision == 1003) {
                             verLabel = "1810";
                         }
 
@@ -851,18 +851,18 @@ namespace CyviNo.SMS
 
         public static string MDT_GetVersionLabel(string version)
         {
-            if (!Version.TryParse(version, out Version osVer)) {
-                osVer = new Version();
+            if (!Version.TryParse(version, out Version mdtVersion)) {
+                mdtVersion = new Version();
             }
 
             var verLabel = "Unknown";
 
             // Only major version 6 is mapped. Revision is ignored, so any revision of a listed
             // build gets its label.
-            if (osVer.Major == 6) {
-                switch (osVer.Minor) {
+            if (mdtVersion.Major == 6) {
+                switch (mdtVersion.Minor) {
                     case 1:
-                    switch (osVer.Build) {
+                    switch (mdtVersion.Build) {
                         case 2369:
                         verLabel = "2012";
                         break;
@@ -875,14 +875,14 @@ namespace CyviNo.SMS
                     break;
 
                     case 2:
-                    if (osVer.Build == 5019) {
+                    if (mdtVersion.Build == 5019) {
                         verLabel = "2013";
                     }
 
                     break;
 
                     case 3:
-                    switch (osVer.Build) {
+                    switch (mdtVersion.Build) {
                         case 8290:
                         verLabel = "2013 Update 1";
                         break;
